@@ -1,0 +1,58 @@
+using NAudio.Wave;
+using StemCellResearch.Audio;
+
+namespace StemCellResearch.Tests;
+
+/// <summary>Audio the tests make themselves, and what they measure in it.</summary>
+static class TestAudio
+{
+    public static string Folder { get; } = Directory.CreateTempSubdirectory("scr-tests-").FullName;
+
+    public static string PathFor(string name) => Path.Combine(Folder, Guid.NewGuid().ToString("N")[..8] + "-" + name);
+
+    /// <summary>A stereo WAV with the same signal (a function of time in seconds) on both channels.</summary>
+    public static string Wav(string name, double seconds, Func<double, double> signal, WaveFormat? format = null)
+    {
+        var path = PathFor(name);
+        format ??= AudioDecoder.Format;
+        using var writer = new WaveFileWriter(path, format);
+        var frames = (int)(seconds * format.SampleRate);
+        for (var i = 0; i < frames; i++)
+            for (var c = 0; c < format.Channels; c++)
+                writer.WriteSample((float)signal(i / (double)format.SampleRate));
+        return path;
+    }
+
+    public static double Sine(double t, double hz, double level = .5) => level * Math.Sin(2 * Math.PI * hz * t);
+
+    /// <summary>A click every beat over a quiet tone.</summary>
+    public static double ClickTrack(double t, double bpm)
+    {
+        var sinceBeat = t % (60 / bpm);
+        return .15 * Math.Sin(2 * Math.PI * 220 * t)
+            + (sinceBeat < .02 ? .7 * Math.Sin(2 * Math.PI * 1000 * t) * (1 - sinceBeat / .02) : 0);
+    }
+
+    /// <summary>The first channel of a WAV of any sample format.</summary>
+    public static float[] Left(string wav, out int rate)
+    {
+        using var reader = new WaveFileReader(wav);
+        rate = reader.WaveFormat.SampleRate;
+        var provider = reader.ToSampleProvider();
+        var all = new List<float>();
+        var buffer = new float[8192];
+        int n;
+        while ((n = provider.Read(buffer, 0, buffer.Length)) > 0)
+            for (var i = 0; i < n; i += reader.WaveFormat.Channels) all.Add(buffer[i]);
+        return all.ToArray();
+    }
+
+    /// <summary>The frequency of a steady tone, from its rising zero crossings.</summary>
+    public static double Frequency(float[] samples, int rate)
+    {
+        var crossings = new List<int>();
+        for (var i = 1; i < samples.Length; i++)
+            if (samples[i - 1] < 0 && samples[i] >= 0) crossings.Add(i);
+        return (crossings.Count - 1) * rate / (double)(crossings[^1] - crossings[0]);
+    }
+}
