@@ -38,9 +38,10 @@ public static class Analysis {
         var channels = reader.WaveFormat.Channels;
         var fps = reader.WaveFormat.SampleRate / (double)hop;
 
-        // Energy in each hop of the mono mix.
+        // Energy in each hop of the mono mix, differenced first so that
+        // attacks count for more than slow swells of held notes.
         var energy = new List<double>();
-        double sum = 0;
+        double sum = 0, last = 0;
         var filled = 0;
         for (long at = 0; ; at += Block) {
             var samples = AudioDecoder.ReadFrames(reader, at, Block);
@@ -48,7 +49,8 @@ public static class Analysis {
             for (var i = 0; i + channels <= samples.Length; i += channels) {
                 double mono = 0;
                 for (var c = 0; c < channels; c++) mono += samples[i + c];
-                sum += mono * mono;
+                sum += (mono - last) * (mono - last);
+                last = mono;
                 if (++filled < hop) continue;
                 energy.Add(sum);
                 sum = filled = 0;
@@ -57,8 +59,9 @@ public static class Analysis {
         var loudest = energy.Count == 0 ? 0 : energy.Max();
         if (loudest <= 0) return 0;
 
-        // Onset strength: the rise in log energy, ignoring falls.
-        var floor = loudest * 1e-6;
+        // Onset strength: the rise in log energy, ignoring falls. The floor
+        // keeps near-silent moments from counting as rises.
+        var floor = energy.Average() * .05;
         var onset = new double[energy.Count];
         for (var i = 1; i < onset.Length; i++)
             onset[i] = Math.Max(0, Math.Log(energy[i] + floor) - Math.Log(energy[i - 1] + floor));

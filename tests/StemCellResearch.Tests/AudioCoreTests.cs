@@ -86,30 +86,13 @@ public class AudioCoreTests
     [Fact]
     public async Task Key_estimate_names_major_and_minor_keys_and_measures_the_tuning()
     {
-        // Triads with their bass note, each chord a second, twice round.
-        static string Progression(string name, int[][] chords, double cents)
-        {
-            var factor = Math.Pow(2, cents / 1200);
-            return TestAudio.Wav(name, 8, t =>
-            {
-                var chord = chords[(int)t % chords.Length];
-                double sum = 0;
-                foreach (var midi in chord)
-                {
-                    var hz = 440 * Math.Pow(2, (midi - 69) / 12.0) * factor;
-                    for (var h = 1; h <= 3; h++) sum += Math.Sin(2 * Math.PI * hz * h * t) / (h * 8.0);
-                }
-                return sum;
-            });
-        }
-        int[][] cMajor = [[48, 60, 64, 67], [53, 65, 69, 72], [55, 67, 71, 74], [48, 60, 64, 67]];
         int[][] aMinor = [[45, 57, 60, 64], [50, 62, 65, 69], [52, 64, 67, 71], [45, 57, 60, 64]];
 
-        var major = SongKeyAnalyzer.Estimate([await AudioDecoder.DecodeAsync(Progression("c.wav", cMajor, 0))]);
+        var major = SongKeyAnalyzer.Estimate([await AudioDecoder.DecodeAsync(TestAudio.Wav("c.wav", 8, t => TestAudio.Chords(t, TestAudio.CMajor, 0)))]);
         Assert.Equal(new SongKey(0, false), major.Key);
-        var minor = SongKeyAnalyzer.Estimate([await AudioDecoder.DecodeAsync(Progression("am.wav", aMinor, 0))]);
+        var minor = SongKeyAnalyzer.Estimate([await AudioDecoder.DecodeAsync(TestAudio.Wav("am.wav", 8, t => TestAudio.Chords(t, aMinor, 0)))]);
         Assert.Equal(new SongKey(9, true), minor.Key);
-        var sharp = SongKeyAnalyzer.Estimate([await AudioDecoder.DecodeAsync(Progression("c-sharp.wav", cMajor, 30))]);
+        var sharp = SongKeyAnalyzer.Estimate([await AudioDecoder.DecodeAsync(TestAudio.Wav("c-sharp.wav", 8, t => TestAudio.Chords(t, TestAudio.CMajor, 30)))]);
         Assert.Equal(new SongKey(0, false), sharp.Key);
         Assert.InRange(sharp.Tuning!.OffsetCents!.Value, 25, 35);
         Assert.True(SongKeyAnalyzer.Estimate([TestAudio.PathFor("missing.wav")]).Unreadable);

@@ -33,6 +33,20 @@ static class TestAudio
             + (sinceBeat < .02 ? .7 * Math.Sin(2 * Math.PI * 1000 * t) * (1 - sinceBeat / .02) : 0);
     }
 
+    public static readonly int[][] CMajor = [[48, 60, 64, 67], [53, 65, 69, 72], [55, 67, 71, 74], [48, 60, 64, 67]];
+
+    /// <summary>Triads with their bass note (MIDI numbers), a chord a second, tuned off A440 by the cents given.</summary>
+    public static double Chords(double t, int[][] chords, double cents)
+    {
+        double sum = 0;
+        foreach (var midi in chords[(int)t % chords.Length])
+        {
+            var hz = 440 * Math.Pow(2, (midi - 69 + cents / 100) / 12.0);
+            for (var h = 1; h <= 3; h++) sum += Math.Sin(2 * Math.PI * hz * h * t) / (h * 8.0);
+        }
+        return sum;
+    }
+
     /// <summary>The first channel of a WAV of any sample format.</summary>
     public static float[] Left(string wav, out int rate)
     {
