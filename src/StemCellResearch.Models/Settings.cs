@@ -13,6 +13,9 @@ public sealed class Settings
     /// <summary>The MVSep API key entered in Preferences.</summary>
     public string? MvSepKey { get; set; }
 
+    /// <summary>The MVSep service's address.</summary>
+    public string MvSepUrl { get; set; } = "https://mvsep.com";
+
     public string? ServerUrl { get; set; }
 
     public string? ServerToken { get; set; }
