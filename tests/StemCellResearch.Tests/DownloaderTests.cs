@@ -1,0 +1,41 @@
+using System.Net;
+using StemCellResearch.Models;
+using StemCellResearch.Stubs;
+using Xunit;
+
+namespace StemCellResearch.Tests;
+
+public class DownloaderTests
+{
+    /// <summary>Serves one WAV at /song.wav, as a direct link to audio.</summary>
+    private sealed class SongServer(byte[] song) : LoopbackServer
+    {
+        protected override async Task Answer(HttpListenerRequest request, HttpListenerResponse response)
+        {
+            if (request.Url!.AbsolutePath != "/song.wav") { response.StatusCode = 404; return; }
+            response.ContentType = "audio/wav";
+            response.ContentLength64 = song.Length;
+            if (request.HttpMethod != "HEAD") await response.OutputStream.WriteAsync(song);
+        }
+    }
+
+    [Fact]
+    public Task A_link_downloads_as_audio_that_opens_in_the_editor_and_a_bad_link_says_so() => UiThread.Run(async () =>
+    {
+        using var server = new SongServer(File.ReadAllBytes(TestAudio.Wav("song.wav", 3, t => TestAudio.ClickTrack(t, 120))));
+        var downloader = new AudioDownloader();
+
+        var path = await downloader.DownloadAsync(server.Url + "song.wav");
+        Assert.NotNull(path);
+        Assert.EndsWith(".wav", path);
+        Assert.Equal("Downloaded " + Path.GetFileName(path), downloader.Status);
+        Assert.False(downloader.Busy);
+        var song = await SongModelTests.Open(path);
+        Assert.Equal(3, song.Duration, 1);
+        Assert.True(song.CanPlay);
+
+        Assert.Null(await downloader.DownloadAsync(server.Url + "missing.wav"));
+        Assert.StartsWith("Could not download: ", downloader.Status);
+        Assert.Contains("404", downloader.Status);
+    });
+}
