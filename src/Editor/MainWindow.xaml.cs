@@ -1247,6 +1247,40 @@ public partial class MainWindow
         SeparateShowFolder.Visibility = Vis(_stems.OutputFolder != null);
     }
 
+    /// <summary>The Stems panel's own elements; the rows, lanes and clock refresh themselves.</summary>
+    private void RefreshStems(bool separating)
+    {
+        bool loaded = Mixer.Duration > 0;
+        StemsShowFolder.Visibility = Vis(_stems.OutputFolder != null);
+        StemTransport.Visibility = Vis(loaded);
+        MixPlayButton.Content = Mixer.IsPlaying ? "\uE769" : "\uE768";
+        MixPlayButton.ToolTip = Mixer.IsPlaying ? "Pause  (Space)" : "Play  (Space)";
+        MixLoopToggle.IsChecked = Mixer.LoopEnabled;
+        MixLoopText.Text = MixLoopLabel();
+        MixClearLoop.Visibility = Vis(Mixer.LoopEnabled || Mixer.LoopRange is not null);
+        LaneZoomControls.IsEnabled = loaded;
+
+        bool songOpen = _song.SourcePath is not null;
+        StemsEmpty.Visibility = Vis(!_stems.ShowsStemRows && !separating);
+        StemsEmptyText.Text = songOpen
+            ? "Press “Separate Whole Song” in the Song Editor to split this song into stems."
+            : "Open a song in the Song Editor, then press “Separate Whole Song”.";
+        StemsEmptyButton.Content = songOpen ? "Go to Song Editor…" : "Open a song…";
+
+        StemsProgress.Visibility = Vis(_stems.Working);
+        StemsProgressText.Text = ProgressLine();
+        StemsMessage.Text = _stems.Message;
+        StemsMessage.Visibility = Vis(_stems.Message.Length > 0);
+        ExportMessage.Text = _stems.ExportMessage;
+        ExportMessage.Visibility = Vis(_stems.ExportMessage.Length > 0);
+        PlaybackError.Text = Mixer.PlaybackError ?? "";
+        PlaybackError.Visibility = Vis(Mixer.PlaybackError is not null);
+
+        RebuildRowsIfNeeded();
+        SyncLaneZoomControls();
+        UpdateMixClock();
+    }
+
     private string ProgressLine() =>
         $"{_stems.CompletedStems} of {_stems.Names.Length} tracks   ·   {_stems.ElapsedSeconds / 60}:{_stems.ElapsedSeconds % 60:00} elapsed";
 
