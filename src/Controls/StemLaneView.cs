@@ -145,8 +145,10 @@ public sealed class StemLaneView : FrameworkElement
                 for (int j = Math.Max(0, a); j < Math.Min(b, overview.Peaks.Length); j++) peak = Math.Max(peak, overview.Peaks[j]);
                 double half = Math.Max(0.5, peak * (rest - 2));
                 top.Add(new Point(i + 0.5, rest - half));
-                bottom.Insert(0, new Point(i + 0.5, rest + half));
+                bottom.Add(new Point(i + 0.5, rest + half));
             }
+            // The outline comes back along the bottom, right to left.
+            bottom.Reverse();
             g.BeginFigure(top[0], true, true);
             g.PolyLineTo(top, false, false);
             g.PolyLineTo(bottom, false, false);

@@ -2,6 +2,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using static StemCellResearch.Models.StemService;
 
 namespace StemCellResearch.Models;
 
@@ -88,22 +89,13 @@ public static class MvSep
                 : "MVSep is separating the song…");
         }
 
-        foreach (var name in names)
+        await StemService.DownloadAsync(http, stage, format, names, name =>
         {
-            var stem = StemMixer.Capitalize(name);
-            note($"Downloading {stem}…");
             var file = files.EnumerateArray().FirstOrDefault(f =>
                 string.Equals(Text(f, "type"), name, StringComparison.OrdinalIgnoreCase));
-            var url = file.ValueKind == JsonValueKind.Object ? Text(file, "url") : null;
-            if (url is null) throw new InvalidOperationException($"MVSep did not return the {stem} stem.");
-            var destination = Path.Combine(stage, stem + "." + format);
-            using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token);
-            if (!response.IsSuccessStatusCode)
-                throw new InvalidOperationException($"Could not download the {stem} stem from MVSep (HTTP {(int)response.StatusCode}).");
-            await using (var output = File.Create(destination + ".part"))
-                await response.Content.CopyToAsync(output, token);
-            File.Move(destination + ".part", destination, true);
-        }
+            return (file.ValueKind == JsonValueKind.Object ? Text(file, "url") : null)
+                ?? throw new InvalidOperationException($"MVSep did not return the {StemMixer.Capitalize(name)} stem.");
+        }, "MVSep", note, token);
     }
 
     // The JSON of an answer that succeeded; a refusal becomes an exception saying why.
@@ -124,9 +116,4 @@ public static class MvSep
         }
         return json;
     }
-
-    private static string? Text(JsonElement element, string name) =>
-        element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value)
-            ? value.ValueKind == JsonValueKind.String ? value.GetString() : value.ToString()
-            : null;
 }

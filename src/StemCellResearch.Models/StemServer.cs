@@ -1,5 +1,6 @@
 using System.Net.Http.Headers;
 using System.Text.Json;
+using static StemCellResearch.Models.StemService;
 
 namespace StemCellResearch.Models;
 
@@ -98,19 +99,8 @@ public static class StemServer
                 await Task.Delay(PollInterval, token);
             }
 
-            foreach (var name in names)
-            {
-                var stem = StemMixer.Capitalize(name);
-                note($"Downloading {stem}…");
-                using var response = await http.GetAsync($"v1/jobs/{Uri.EscapeDataString(id)}/stems/{name}",
-                    HttpCompletionOption.ResponseHeadersRead, token);
-                if (!response.IsSuccessStatusCode)
-                    throw new InvalidOperationException($"Could not download the {stem} stem (HTTP {(int)response.StatusCode}).");
-                var destination = Path.Combine(stage, stem + "." + format);
-                await using (var output = File.Create(destination + ".part"))
-                    await response.Content.CopyToAsync(output, token);
-                File.Move(destination + ".part", destination, true);
-            }
+            await StemService.DownloadAsync(http, stage, format, names,
+                name => $"v1/jobs/{Uri.EscapeDataString(id)}/stems/{name}", null, note, token);
         }
         finally
         {
@@ -139,8 +129,4 @@ public static class StemServer
             ? "The server refused the license key: " + (reason ?? "it is not valid.")
             : reason ?? $"The server answered unexpectedly (HTTP {(int)response.StatusCode}).");
     }
-
-    private static string? Text(JsonElement element, string name) =>
-        element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
-            ? value.GetString() : null;
 }

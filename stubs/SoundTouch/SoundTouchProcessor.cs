@@ -16,7 +16,6 @@ public sealed class SoundTouchProcessor {
     private readonly List<float> _input = [], _stretched = [], _output = [];
     private float[] _overlap = [];
     private int _channels = 2;
-    private double _pitch = 1;
 
     // Absolute frame positions in the stretch stage: where the next window
     // ideally starts, and where the previous one was taken from.
@@ -24,8 +23,8 @@ public sealed class SoundTouchProcessor {
     private long _previousWindow, _inputStart;
     private double _resamplePosition;
 
-    // Output frames still owed for the input taken, and frames handed out,
-    // so that a flush ends at the length the tempo asks for.
+    // Output frames still owed for the input taken, so that a flush ends at
+    // the length the tempo asks for.
     private double _owed;
     private bool _skipLead;
 
@@ -35,8 +34,8 @@ public sealed class SoundTouchProcessor {
     public int Channels { get => _channels; set { _channels = Math.Max(1, value); Clear(); } }
     public double Tempo { get; set; } = 1;
     public double Rate { get; set; } = 1;
-    public double Pitch { get => _pitch; set => _pitch = value; }
-    public double PitchSemiTones { set => _pitch = Math.Pow(2, value / 12); }
+    public double Pitch { get; set; } = 1;
+    public double PitchSemiTones { set => Pitch = Math.Pow(2, value / 12); }
 
     // Frames ready to be received.
     public int AvailableSamples => _output.Count / _channels;
@@ -87,8 +86,8 @@ public sealed class SoundTouchProcessor {
     private void Process() {
         // Resampling by the pitch factor changes length as well, so the
         // stretch makes up for it: it runs at tempo / pitch.
-        var shift = _pitch * Rate;
-        var step = Hop * Tempo / _pitch;
+        var shift = Pitch * Rate;
+        var step = Hop * Tempo / Pitch;
         while (true) {
             var ideal = (long)Math.Round(_nextWindow);
             var from = Math.Max(_inputStart, ideal - Search);
