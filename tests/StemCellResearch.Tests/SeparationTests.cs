@@ -111,6 +111,13 @@ public class SeparationTests : IDisposable
     {
         var decoded = await Song();
         var stems = new StemSeparation { Layout = StemLayout.Cloud6 };
+        MvSep.ApiKey = null;
+        var uploads = _mvsep.Uploads;
+        Assert.False(await Separate(stems, decoded));
+        Assert.StartsWith("Cloud separation stopped. Add your MVSep API key", stems.Message);
+        Assert.Equal(uploads, _mvsep.Uploads);
+
+        MvSep.ApiKey = "test-key";
         var ready = true;
         stems.Separate(decoded, "song.wav", new StemPractice(), () => ready = true);
         ready = false;
@@ -118,12 +125,6 @@ public class SeparationTests : IDisposable
         await UiThread.Until(() => !stems.Separating);
         Assert.Equal("Separation cancelled.", stems.Message);
         Assert.False(ready);
-
-        MvSep.ApiKey = null;
-        var uploads = _mvsep.Uploads;
-        Assert.False(await Separate(stems, decoded));
-        Assert.StartsWith("Cloud separation stopped. Add your MVSep API key", stems.Message);
-        Assert.Equal(uploads, _mvsep.Uploads);
 
         using var server = new StemServerStandIn();
         const string refused = "The server refused the license key: This license key was not issued by this server.";
