@@ -55,7 +55,7 @@ public class SongModelTests
         Assert.Equal("Playing • pitch preserved.", song.Status);
         await Task.Delay(400);
         song.Tick();
-        Assert.InRange(song.Playhead, .01, 1);
+        Assert.InRange(song.Playhead, .1, 1);
         Assert.True(song.MeterLeft > 0);
         song.Stop();
         var stoppedAt = song.Playhead;
