@@ -21,7 +21,17 @@ public sealed class MvSepKeyWindow : Window
 
 	public MvSepKeyWindow()
 	{
-		Dialog.Theme(this, "MVSep API Key", 460);
+		Title = "MVSep API Key";
+		Width = 460;
+		SizeToContent = SizeToContent.Height;
+		ResizeMode = ResizeMode.NoResize;
+		WindowStartupLocation = WindowStartupLocation.CenterOwner;
+		ShowInTaskbar = false;
+		SetResourceReference(BackgroundProperty, "WindowBackground");
+		SetResourceReference(ForegroundProperty, "TextPrimary");
+		SetResourceReference(FontFamilyProperty, "UiFont");
+		FontSize = 13;
+		SourceInitialized += (_, _) => Controls.DarkTitleBar.Apply(this);
 
 		var root = new StackPanel { Margin = new Thickness(18) };
 		root.Children.Add(new TextBlock

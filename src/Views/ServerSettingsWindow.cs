@@ -19,7 +19,17 @@ public sealed class ServerSettingsWindow : Window
 
 	public ServerSettingsWindow()
 	{
-		Dialog.Theme(this, "My GPU Server", 500);
+		Title = "My GPU Server";
+		Width = 500;
+		SizeToContent = SizeToContent.Height;
+		ResizeMode = ResizeMode.NoResize;
+		WindowStartupLocation = WindowStartupLocation.CenterOwner;
+		ShowInTaskbar = false;
+		SetResourceReference(BackgroundProperty, "WindowBackground");
+		SetResourceReference(ForegroundProperty, "TextPrimary");
+		SetResourceReference(FontFamilyProperty, "UiFont");
+		FontSize = 13;
+		SourceInitialized += (_, _) => DarkTitleBar.Apply(this);
 
 		var root = new StackPanel { Margin = new Thickness(18) };
 		root.Children.Add(new TextBlock { Text = "My GPU Server", FontSize = 17, FontWeight = FontWeights.Bold });

@@ -24,7 +24,17 @@ public sealed class YouTubeWindow : Window
 	public YouTubeWindow(AudioDownloader downloader)
 	{
 		_downloader = downloader;
-		Dialog.Theme(this, "Import from YouTube", 500);
+		Title = "Import from YouTube";
+		Width = 500;
+		SizeToContent = SizeToContent.Height;
+		ResizeMode = ResizeMode.NoResize;
+		WindowStartupLocation = WindowStartupLocation.CenterOwner;
+		ShowInTaskbar = false;
+		SetResourceReference(BackgroundProperty, "WindowBackground");
+		SetResourceReference(ForegroundProperty, "TextPrimary");
+		SetResourceReference(FontFamilyProperty, "UiFont");
+		FontSize = 13;
+		SourceInitialized += (_, _) => Controls.DarkTitleBar.Apply(this);
 
 		var root = new StackPanel { Margin = new Thickness(18) };
 		root.Children.Add(new TextBlock { Text = "Import from YouTube", FontSize = 17, FontWeight = FontWeights.Bold });
