@@ -33,7 +33,8 @@ def ensure_runtime(stage, runtime):
     note(stage, "Installing the local separation engine (first run only)…")
     uv = str(runtime / "uv.exe")
     subprocess.run([uv, "venv", "--python", sys.executable, str(env)], check=True, capture_output=True)
-    subprocess.run([uv, "pip", "install", "--python", str(python), "demucs", "soundfile"],
+    subprocess.run([uv, "pip", "install", "--python", str(python),
+                    "demucs==4.0.1", "torch==2.8.0", "torchaudio==2.8.0", "soundfile"],
                    check=True, capture_output=True)
     (runtime / READY).write_text("ok", encoding="utf-8")
     return python
