@@ -5,13 +5,17 @@ namespace StemCellResearch.Models;
 /// <summary>Where the program keeps its data and finds the tools it ships with.</summary>
 public static class AppPaths
 {
-    /// <summary>The program's own folder under LocalApplicationData; recent.json and settings.json sit here.</summary>
+    /// <summary>The folder the program's own folder sits in: LocalApplicationData, or a temporary
+    /// folder of the tests' own, so a test run never touches the user's data.</summary>
+    internal static string Root { get; set; } = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+        Environment.SpecialFolderOption.Create);
+
+    /// <summary>The program's own folder under <see cref="Root"/>; recent.json and settings.json sit here.</summary>
     public static string LocalData
     {
         get
         {
-            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
-                Environment.SpecialFolderOption.Create), "StemCellResearch");
+            var folder = Path.Combine(Root, "StemCellResearch");
             Directory.CreateDirectory(folder);
             return folder;
         }

@@ -58,7 +58,7 @@ public static class StemServer
                 ? "Connected. The server is ready."
                 : "Connected. The server starts its GPU when a song is sent.";
         }
-        catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or TaskCanceledException or UriFormatException)
+        catch (Exception ex)
         {
             return ex is InvalidOperationException ? ex.Message : "Could not reach the server: " + ex.Message;
         }

@@ -1,9 +1,12 @@
 // Stands in for the MVSep API (mvsep.com) in the tests: the create, get and file
 // calls, on 127.0.0.1 only. A job passes through waiting and processing to done,
 // one step per get call. It cannot separate (no package served here can): each
-// stem it returns is the uploaded audio encoded by ffmpeg in the asked format.
+// stem it returns is the uploaded audio encoded by ffmpeg in the asked format, at
+// its type's own level: the type's place in Types (1 to 6) over six sets the gain
+// ffmpeg applies, so a stem saved under another type's file shows in its level.
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Globalization;
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -25,6 +28,9 @@ public sealed class MvSepStandIn : LoopbackServer
 
     /// <summary>How many songs were uploaded.</summary>
     public int Uploads => _jobs.Count;
+
+    /// <summary>The gain of a stem type's file: its place in Types over their count.</summary>
+    public static double Level(string type) => (Array.IndexOf(Types, type) + 1.0) / Types.Length;
 
     protected override async Task Answer(HttpListenerRequest request, HttpListenerResponse response)
     {
@@ -55,8 +61,11 @@ public sealed class MvSepStandIn : LoopbackServer
                 await Json(response, 200, new { success = true, status = "processing", data = new { message = "Processing" } });
             else
             {
-                var encoded = Path.Combine(_folder, hash + "." + job.Extension);
-                if (!File.Exists(encoded)) Encode(job.Upload, encoded);
+                foreach (var type in Types)
+                {
+                    var encoded = Path.Combine(_folder, $"{hash}-{type}.{job.Extension}");
+                    if (!File.Exists(encoded)) Encode(job.Upload, encoded, Level(type));
+                }
                 await Json(response, 200, new
                 {
                     success = true, status = "done",
@@ -68,18 +77,20 @@ public sealed class MvSepStandIn : LoopbackServer
                 });
             }
         }
-        else if (path.StartsWith("/files/") && path.Split('/') is [_, _, var hash, _] && _jobs.TryGetValue(hash, out var job))
+        else if (path.StartsWith("/files/") && path.Split('/') is [_, _, var hash, var file]
+            && _jobs.ContainsKey(hash) && File.Exists(Path.Combine(_folder, $"{hash}-{file}")))
         {
-            var bytes = File.ReadAllBytes(Path.Combine(_folder, hash + "." + job.Extension));
+            var bytes = File.ReadAllBytes(Path.Combine(_folder, $"{hash}-{file}"));
             await response.OutputStream.WriteAsync(bytes);
         }
         else response.StatusCode = 404;
     }
 
-    private static void Encode(string input, string output)
+    private static void Encode(string input, string output, double gain)
     {
         var info = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
-        foreach (var arg in new[] { "-nostdin", "-loglevel", "error", "-i", input, "-y" }) info.ArgumentList.Add(arg);
+        foreach (var arg in new[] { "-nostdin", "-loglevel", "error", "-i", input, "-y", "-af", "volume=" + gain.ToString(CultureInfo.InvariantCulture) })
+            info.ArgumentList.Add(arg);
         foreach (var arg in output.EndsWith(".wav") ? ["-c:a", "pcm_s16le"] : new[] { "-c:a", "libmp3lame", "-b:a", "320k" })
             info.ArgumentList.Add(arg);
         info.ArgumentList.Add(output);

@@ -32,6 +32,21 @@ public class SeparationTests : IDisposable
         return ready;
     }
 
+    /// <summary>Each stem holds its own type's level from the stand-in, against Other's (level 1).
+    /// A WAV stem is read as it is saved, so other bytes under a .wav name fail.</summary>
+    private static async Task AssertOwnLevels(StemSeparation stems, bool wav)
+    {
+        async Task<double> Rms(string name)
+        {
+            var path = stems.OriginalStem(name);
+            var samples = TestAudio.Left(wav ? path : await AudioDecoder.DecodeAsync(path), out _);
+            return Math.Sqrt(samples.Average(s => (double)s * s));
+        }
+        var other = await Rms("other");
+        foreach (var name in StemLayout.SixNames)
+            Assert.InRange(await Rms(name) / other - MvSepStandIn.Level(StemMixer.Capitalize(name)), -.02, .02);
+    }
+
     /// <summary>A saved set as a separation leaves it: the six stems and practice.json.</summary>
     private static string SavedSet()
     {
@@ -54,6 +69,7 @@ public class SeparationTests : IDisposable
         Assert.StartsWith("Local-", Path.GetFileName(folder));
         Assert.Equal(Path.GetFileName(folder), Settings.Current.LastStemFolder);
         Assert.All(StemLayout.SixNames, n => Assert.EndsWith(".mp3", stems.OriginalStem(n)));
+        await AssertOwnLevels(stems, false);
         Assert.Equal(100, StemPractice.Read(folder)!.TargetBpm);
         Assert.Equal("6 stems ready. Press Play to hear the mix.", stems.Message);
         Assert.InRange(stems.Mixer.Duration, 5.9, 6.2);
@@ -62,6 +78,7 @@ public class SeparationTests : IDisposable
         stems.UseMp3 = false;
         Assert.True(await Separate(stems, decoded, [1, 3.5]));
         Assert.EndsWith(".wav", stems.OriginalStem("vocals"));
+        await AssertOwnLevels(stems, true);
         Assert.InRange(stems.Mixer.Duration, 2.45, 2.55);
         Assert.Equal("0:01.0 – 0:03.5", stems.PassageDescription);
 
@@ -129,6 +146,7 @@ public class SeparationTests : IDisposable
         using var server = new StemServerStandIn();
         const string refused = "The server refused the license key: This license key was not issued by this server.";
         Assert.Equal(refused, await StemServer.TestAsync(server.Url, "any-key"));
+        Assert.StartsWith("Could not reach the server", await StemServer.TestAsync("localhost:8000", "any-key"));
         StemServer.Url = server.Url;
         StemServer.Token = "any-key";
         StemServer.Enabled = true;

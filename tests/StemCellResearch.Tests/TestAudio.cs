@@ -1,5 +1,7 @@
+using System.Runtime.CompilerServices;
 using NAudio.Wave;
 using StemCellResearch.Audio;
+using StemCellResearch.Models;
 
 namespace StemCellResearch.Tests;
 
@@ -7,6 +9,11 @@ namespace StemCellResearch.Tests;
 static class TestAudio
 {
     public static string Folder { get; } = Directory.CreateTempSubdirectory("scr-tests-").FullName;
+
+    /// <summary>Before any test runs, the program's data folder becomes a temporary one, whatever
+    /// starts the tests and on any system, so no test touches the user's settings or stems.</summary>
+    [ModuleInitializer]
+    internal static void OwnDataFolder() => AppPaths.Root = Directory.CreateTempSubdirectory("scr-data-").FullName;
 
     public static string PathFor(string name) => Path.Combine(Folder, Guid.NewGuid().ToString("N")[..8] + "-" + name);
 
