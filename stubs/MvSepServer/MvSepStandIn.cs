@@ -78,11 +78,8 @@ public sealed class MvSepStandIn : LoopbackServer
             }
         }
         else if (path.StartsWith("/files/") && path.Split('/') is [_, _, var hash, var file]
-            && _jobs.ContainsKey(hash) && File.Exists(Path.Combine(_folder, $"{hash}-{file}")))
-        {
-            var bytes = File.ReadAllBytes(Path.Combine(_folder, $"{hash}-{file}"));
-            await response.OutputStream.WriteAsync(bytes);
-        }
+            && _jobs.ContainsKey(hash) && Path.Combine(_folder, $"{hash}-{file}") is var stem && File.Exists(stem))
+            await response.OutputStream.WriteAsync(File.ReadAllBytes(stem));
         else response.StatusCode = 404;
     }
 
