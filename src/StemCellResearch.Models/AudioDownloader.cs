@@ -29,7 +29,8 @@ public sealed partial class AudioDownloader : Observable
         var folder = Path.Combine(AppPaths.LocalData, "Downloads");
         Directory.CreateDirectory(folder);
         var tool = File.Exists(AppPaths.Tool("yt-dlp.exe")) ? AppPaths.Tool("yt-dlp.exe") : "yt-dlp";
-        List<string> args = ["--newline", "--progress", "--no-playlist", "-x", "--audio-format", format,
+        // Written and read as UTF-8, so a title beyond ASCII names the file that is there.
+        List<string> args = ["--encoding", "utf-8", "--newline", "--progress", "--no-playlist", "-x", "--audio-format", format,
             "--print", "after_move:filepath", "-o", Path.Combine(folder, "%(title)s [%(id)s].%(ext)s")];
         if (AudioDecoder.Ffmpeg != "ffmpeg") args.AddRange(["--ffmpeg-location", AudioDecoder.Ffmpeg]);
         args.AddRange(["--", url.Trim()]);
@@ -41,7 +42,9 @@ public sealed partial class AudioDownloader : Observable
         });
         try
         {
-            var result = await ProcessRunner.RunAsync(ProcessRunner.Info(tool, args, folder), token, line => ((IProgress<string>)progress).Report(line));
+            var info = ProcessRunner.Info(tool, args, folder);
+            info.StandardOutputEncoding = info.StandardErrorEncoding = System.Text.Encoding.UTF8;
+            var result = await ProcessRunner.RunAsync(info, token, line => ((IProgress<string>)progress).Report(line));
             var lines = result.Output.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
             var path = lines.LastOrDefault(File.Exists);
             if (result.ExitCode != 0 || path is null)

@@ -20,9 +20,14 @@ READY = "runtime-win-v1-demucs.ready"
 
 def note(stage, text):
     # Written whole and then swapped in, so the program never reads half a line.
+    # Windows refuses the swap while the program is reading the last note; a note
+    # is only progress, so that one is skipped rather than stopping the separation.
     temp = stage / ".status.tmp"
-    temp.write_text(text, encoding="utf-8")
-    os.replace(temp, stage / ".status")
+    try:
+        temp.write_text(text, encoding="utf-8")
+        os.replace(temp, stage / ".status")
+    except OSError:
+        pass
 
 
 def ensure_runtime(stage, runtime):
