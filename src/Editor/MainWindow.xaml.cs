@@ -265,14 +265,16 @@ public partial class MainWindow
         }
 
         bool restoredStems = false;
+        // Read before the stems load: the periodic save may rewrite the entry meanwhile.
+        var (savedMix, showStems) = (entry.Mix, entry.ShowStems);
         if (entry.StemsExist)
         {
             restoredStems = await _stems.OpenSetAsync(entry.StemFolder!);
-            if (restoredStems && entry.Mix is { } mix)
+            if (restoredStems && savedMix is { } mix)
                 Mixer.Restore(mix);
         }
 
-        if (restoredStems && (entry.ShowStems || !entry.SongExists))
+        if (restoredStems && (showStems || !entry.SongExists))
         {
             StemsTab.IsChecked = true;
             SelectMix();
