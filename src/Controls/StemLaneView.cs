@@ -31,7 +31,7 @@ public sealed class StemLaneView : FrameworkElement
     public static double ViewStart { get; private set; }
 
     /// <summary>The loop being dragged, before it is handed to the mixer.</summary>
-    public static (double, double)? DraftLoop { get; private set; }
+    public static (double Start, double End)? DraftLoop { get; private set; }
 
     /// <summary>Where the playhead is being dragged to.</summary>
     public static double? ScrubSeconds { get; private set; }
@@ -166,13 +166,13 @@ public sealed class StemLaneView : FrameworkElement
         if (w <= 0 || Mixer is not { Duration: > 0 } mixer) return;
         if ((DraftLoop ?? mixer.LoopRange) is { } loop)
         {
-            double a = Math.Clamp(X(loop.Item1), 0, w), b = Math.Clamp(X(loop.Item2), 0, w);
+            double a = Math.Clamp(X(loop.Start), 0, w), b = Math.Clamp(X(loop.End), 0, w);
             bool on = DraftLoop is not null || mixer.LoopEnabled;
             if (b > a) dc.DrawRectangle(on ? LoopFill : LoopOffFill, null, new Rect(a, 0, b - a, h));
             if (on)
             {
-                DrawHandle(dc, X(loop.Item1), Green);
-                DrawHandle(dc, X(loop.Item2), Orange);
+                DrawHandle(dc, X(loop.Start), Green);
+                DrawHandle(dc, X(loop.End), Orange);
             }
         }
         double x = X(ScrubSeconds ?? Time);
@@ -250,7 +250,7 @@ public sealed class StemLaneView : FrameworkElement
             : (_initial.Start, Math.Clamp(_initial.End + delta, _initial.Start, Duration));
     }
 
-    static void SetDraft((double, double)? loop) { DraftLoop = loop; SharedChanged?.Invoke(); }
+    static void SetDraft((double Start, double End)? loop) { DraftLoop = loop; SharedChanged?.Invoke(); }
 
     protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
     {

@@ -53,7 +53,7 @@ public partial class MainWindow
 
     /// <summary>Session state is small, but a force kill can't wait for Closing.</summary>
     private readonly DispatcherTimer _sessionSaver =
-        new() { Interval = System.TimeSpan.FromSeconds(30) };
+        new() { Interval = TimeSpan.FromSeconds(30) };
 
     /// <summary>One rendered track row. Keeping the controls named avoids a
     /// tree search every refresh.</summary>
@@ -125,7 +125,7 @@ public partial class MainWindow
 
         _sessionSaver.Tick += (_, _) => CaptureSession();
         _sessionSaver.Start();
-        RecentSessions.Changed += () => Dispatcher.BeginInvoke(new System.Action(RebuildRecent));
+        RecentSessions.Changed += () => Dispatcher.BeginInvoke(new Action(RebuildRecent));
         RebuildRecent();
 
         Closing += (_, _) =>
@@ -137,7 +137,7 @@ public partial class MainWindow
         };
 
         _updating = true;
-        ((RangeBase)VolumeSlider).Value = _song.Volume;
+        VolumeSlider.Value = _song.Volume;
         _updating = false;
         _ready = true;
         RefreshAll();
@@ -199,7 +199,7 @@ public partial class MainWindow
     private bool StemsBelongToSong => _song.SourcePath != null && _stems.SongPath != null
                                       && string.Equals(Path.GetFullPath(_song.SourcePath),
                                                        Path.GetFullPath(_stems.SongPath),
-                                                       System.StringComparison.OrdinalIgnoreCase);
+                                                       StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Remember where each tab had reached.</summary>
     private void CaptureSession()
@@ -260,7 +260,7 @@ public partial class MainWindow
             _song.Load(entry.SongPath!, entry.Song);
             _song.Volume = entry.SongVolume;
             _updating = true;
-            ((RangeBase)VolumeSlider).Value = _song.Volume;
+            VolumeSlider.Value = _song.Volume;
             _updating = false;
         }
 
@@ -415,8 +415,8 @@ public partial class MainWindow
 
     private void SetZoom(double zoom, double scroll)
     {
-        _zoom = System.Math.Clamp(zoom, 1, MaxZoom);
-        _scroll = System.Math.Clamp(scroll, 0, 1);
+        _zoom = Math.Clamp(zoom, 1, MaxZoom);
+        _scroll = Math.Clamp(scroll, 0, 1);
         Waveform.SetView(_zoom, _scroll);
         Waveform.RefreshCursor();
         SyncZoomControls();
@@ -425,9 +425,9 @@ public partial class MainWindow
     private void ShowTime(double time)
     {
         if (_song.Duration <= 0) return;
-        double fraction = System.Math.Min(1, System.Math.Max(0, time / _song.Duration));
+        double fraction = Math.Min(1, Math.Max(0, time / _song.Duration));
         double span = 1 / _zoom;
-        SetZoom(_zoom, _zoom <= 1 ? 0 : System.Math.Min(1, System.Math.Max(0, (fraction - span / 2) / (1 - span))));
+        SetZoom(_zoom, _zoom <= 1 ? 0 : Math.Min(1, Math.Max(0, (fraction - span / 2) / (1 - span))));
     }
 
     /// <summary>Zoom around the time currently displayed. The zoom buttons
@@ -435,8 +435,8 @@ public partial class MainWindow
     private void ChangeZoom(double value, bool placeMarkers)
     {
         if (_song.Duration <= 0) return;
-        double shown = System.Math.Min(_song.Duration, System.Math.Max(0, Waveform.DisplayedTime));
-        _zoom = System.Math.Clamp(value, 1, MaxZoom);
+        double shown = Math.Min(_song.Duration, Math.Max(0, Waveform.DisplayedTime));
+        _zoom = Math.Clamp(value, 1, MaxZoom);
         ShowTime(shown);
         if (placeMarkers) _song.PlaceZoomLocators(shown, _zoom);
     }
@@ -445,7 +445,7 @@ public partial class MainWindow
     {
         bool was = _updating;
         _updating = true;
-        ((RangeBase)ZoomSlider).Value = System.Math.Log2(_zoom);
+        ZoomSlider.Value = Math.Log2(_zoom);
         _updating = was;
 
         ZoomText.Text = _zoom < 10 ? $"{_zoom:0.#}×" : $"{_zoom:0}×";
@@ -463,7 +463,7 @@ public partial class MainWindow
         if (!_ready || _updating) return;
         // Dragging the slider over a thousand positions would litter the
         // song with that many markers.
-        ChangeZoom(System.Math.Pow(2, e.NewValue), placeMarkers: false);
+        ChangeZoom(Math.Pow(2, e.NewValue), placeMarkers: false);
     }
 
     // ---- Editing tools ----
@@ -499,7 +499,7 @@ public partial class MainWindow
     {
         if (_mixSelected)
         {
-            if (Mixer.Duration > 0) Mixer.Seek(Mixer.LoopEnabled ? (Mixer.LoopRange?.Item1 ?? 0) : 0);
+            if (Mixer.Duration > 0) Mixer.Seek(Mixer.LoopEnabled ? (Mixer.LoopRange?.Start ?? 0) : 0);
         }
         else
         {
@@ -623,7 +623,7 @@ public partial class MainWindow
         if (decoded is null || _song.SourcePath is null) return;
         if (_stems.Layout.IsCloud && !MvSep.HasKey && !EditMvSepKey()) return;
 
-        (double, double)? selection = null;
+        (double Start, double End)? selection = null;
         if (selectionOnly)
         {
             if (_song.SelectedPassage is not { } passage)
@@ -642,7 +642,7 @@ public partial class MainWindow
         {
             Song = Path.GetFileName(_song.SourcePath),
             SourcePath = _song.SourcePath,
-            SelectionArray = selection is { } range ? new[] { range.Item1, range.Item2 } : null,
+            SelectionArray = selection is { } range ? new[] { range.Start, range.End } : null,
             OriginalBpm = _song.SourceBpm,
             TargetBpm = _song.TargetBpm,
             Semitones = _song.Semitones,
@@ -684,7 +684,7 @@ public partial class MainWindow
         _fillText.Text = "Starting GPU…";
         PaintFill(0);
 
-        _fillTimer = new DispatcherTimer { Interval = System.TimeSpan.FromMilliseconds(16) };
+        _fillTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(16) };
         _fillTimer.Tick += (_, _) =>
         {
             if (!_stems.Separating) { EndFill(); RefreshAll(); return; }
@@ -701,7 +701,7 @@ public partial class MainWindow
     {
         if (_fillButton is null) return;
         var accent = (Color)FindResource("AccentColor");
-        double done = System.Math.Clamp(progress, 0, 1);
+        double done = Math.Clamp(progress, 0, 1);
         var fill = new LinearGradientBrush { StartPoint = new Point(0, 0.5), EndPoint = new Point(1, 0.5) };
         fill.GradientStops.Add(new GradientStop(accent, 0));
         fill.GradientStops.Add(new GradientStop(accent, done));
@@ -749,7 +749,7 @@ public partial class MainWindow
         if (duration <= 0)
             return;
 
-        double anchor = Mixer.LoopEnabled && Mixer.LoopRange is { } loop ? (loop.Item1 + loop.Item2) / 2 : Mixer.Position;
+        double anchor = Mixer.LoopEnabled && Mixer.LoopRange is { } loop ? (loop.Start + loop.End) / 2 : Mixer.Position;
         StemLaneView.ZoomAround(zoom, anchor, duration);
     }
 
@@ -768,14 +768,14 @@ public partial class MainWindow
         double viewSpan = StemLaneView.ViewSpan(duration);
         bool was = _updating;
         _updating = true;
-        ((RangeBase)LaneZoomSlider).Value = System.Math.Log2(zoom);
-        ((RangeBase)LaneScrollSlider).Value = duration - viewSpan > 0
+        LaneZoomSlider.Value = Math.Log2(zoom);
+        LaneScrollSlider.Value = duration - viewSpan > 0
             ? StemLaneView.ViewStart / (duration - viewSpan) : 0;
         _updating = was;
 
         LaneZoomText.Text = zoom < 10 ? $"{zoom:0.#}×" : $"{zoom:0}×";
         LaneZoomOutButton.IsEnabled = zoom > 1;
-        LaneZoomInButton.IsEnabled = zoom < 128;
+        LaneZoomInButton.IsEnabled = zoom < StemLaneView.MaxZoom;
         LaneFitButton.IsEnabled = zoom > 1;
 
         bool zoomed = zoom > 1 && duration > 0;
@@ -791,7 +791,7 @@ public partial class MainWindow
     private void LaneZoomSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
     {
         if (!_ready || _updating) return;
-        LaneZoom(System.Math.Pow(2, e.NewValue));
+        LaneZoom(Math.Pow(2, e.NewValue));
     }
 
     private void LaneScroll_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
@@ -884,7 +884,7 @@ public partial class MainWindow
             ToolTip = $"Mute {name}",
             Tag = new SolidColorBrush(Color.FromRgb(0xFF, 0xB3, 0x52)),
         };
-        AutomationProperties_SetName(mute, "Mute " + name);
+        AutomationProperties.SetName(mute, "Mute " + name);
         mute.Click += (_, _) => { bool on = mute.IsChecked == true; SelectMix(); Mixer.SetMuted(name, on); };
 
         var solo = new ToggleButton
@@ -895,7 +895,7 @@ public partial class MainWindow
             Margin = new Thickness(6, 0, 0, 0),
             Tag = new SolidColorBrush(Color.FromRgb(0x75, 0xE3, 0x94)),
         };
-        AutomationProperties_SetName(solo, "Solo " + name);
+        AutomationProperties.SetName(solo, "Solo " + name);
         solo.Click += (_, _) => { bool on = solo.IsChecked == true; SelectMix(); Mixer.SetSoloed(name, on); };
         Grid.SetColumn(solo, 1);
 
@@ -911,7 +911,7 @@ public partial class MainWindow
         Grid.SetColumn(lane, 2);
 
         var volume = new Slider { Minimum = 0, Maximum = 1, Width = 84, Foreground = StemStyle.Color(name) };
-        AutomationProperties_SetName(volume, label + " volume");
+        AutomationProperties.SetName(volume, label + " volume");
         var percent = new TextBlock
         {
             Style = (Style)FindResource("Mono"), Width = 36,
@@ -936,7 +936,7 @@ public partial class MainWindow
             Margin = new Thickness(6, 0, 0, 0),
             ToolTip = $"Edit or export {name}",
         };
-        AutomationProperties_SetName(more, "More for " + name);
+        AutomationProperties.SetName(more, "More for " + name);
         more.Click += (_, _) => ShowTrackMenu(name, more);
         Grid.SetColumn(more, 4);
 
@@ -971,9 +971,6 @@ public partial class MainWindow
 
         return new TrackRow { Name = name, Root = root, Lane = lane, Mute = mute, Solo = solo, Volume = volume, Percent = percent, Status = status, Error = error, Controls = middle, More = more };
     }
-
-    private static void AutomationProperties_SetName(DependencyObject element, string name) =>
-        AutomationProperties.SetName(element, name);
 
     private void ShowTrackMenu(string name, FrameworkElement anchor)
     {
@@ -1055,7 +1052,7 @@ public partial class MainWindow
         if (!Mixer.LoopEnabled) return "";
         if ((StemLaneView.DraftLoop ?? Mixer.LoopRange) is not { } loop)
             return "Drag across any track to mark the loop.";
-        return TimeFormat.Precise(loop.Item1) + " – " + TimeFormat.Precise(loop.Item2);
+        return TimeFormat.Precise(loop.Start) + " – " + TimeFormat.Precise(loop.End);
     }
 
     private void UpdateFrameLoop()
@@ -1067,8 +1064,8 @@ public partial class MainWindow
         else CompositionTarget.Rendering -= OnFrame;
     }
 
-    private System.TimeSpan _lastFrame;
-    private void OnFrame(object? sender, System.EventArgs e)
+    private TimeSpan _lastFrame;
+    private void OnFrame(object? sender, EventArgs e)
     {
         if (e is RenderingEventArgs rendering)
         {
@@ -1131,7 +1128,7 @@ public partial class MainWindow
     {
         if (_refreshQueued) return;
         _refreshQueued = true;
-        Dispatcher.BeginInvoke(DispatcherPriority.DataBind, new System.Action(() =>
+        Dispatcher.BeginInvoke(DispatcherPriority.DataBind, new Action(() =>
         {
             _refreshQueued = false;
             RefreshAll();
@@ -1188,7 +1185,7 @@ public partial class MainWindow
         WaveToolbar.IsEnabled = loaded;
         ZoomControls.IsEnabled = loaded;
         SelectionText.Text = _song.SelectedPassage is { } selected
-            ? TimeFormat.Precise(selected.Item1) + " – " + TimeFormat.Precise(selected.Item2)
+            ? TimeFormat.Precise(selected.Start) + " – " + TimeFormat.Precise(selected.End)
             : "";
         Waveform.RefreshCursor();
 
@@ -1206,7 +1203,7 @@ public partial class MainWindow
         MuteButton.Content = _song.IsMuted ? "\uE74F" : "\uE767";
         MuteButton.Foreground = (Brush)FindResource(_song.IsMuted ? "Warning" : "TextSecondary");
         MuteButton.ToolTip = _song.IsMuted ? "Unmute song" : "Mute song";
-        ((RangeBase)VolumeSlider).Value = _song.Volume;
+        VolumeSlider.Value = _song.Volume;
         VolumeText.Text = $"{_song.Volume * 100:0}%";
         ExportButton.IsEnabled = _song.CanPlay;
 
@@ -1230,7 +1227,7 @@ public partial class MainWindow
             ? "Separate only the marked passage  (Ctrl+Shift+R)"
             : "Mark a passage on the waveform first";
         if (_song.SelectedPassage is { } passage)
-            SeparateHint.Text = TimeFormat.Precise(passage.Item1) + " – " + TimeFormat.Precise(passage.Item2);
+            SeparateHint.Text = TimeFormat.Precise(passage.Start) + " – " + TimeFormat.Precise(passage.End);
         else if (_zoom > 1 && !_song.SelectPassage)
             SeparateHint.Text = "Tip: choose Select, then drag across the waveform.";
         else
@@ -1385,7 +1382,7 @@ public partial class MainWindow
     private nint WndProc(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)
     {
         const int WM_MOUSEHWHEEL = 0x020E;
-        if (msg != WM_MOUSEHWHEEL) return System.IntPtr.Zero;
+        if (msg != WM_MOUSEHWHEEL) return IntPtr.Zero;
 
         int delta = (short)((wParam.ToInt64() >> 16) & 0xFFFF);
         if (!_mixSelected && Waveform.IsMouseOver && _zoom > 1)
@@ -1402,6 +1399,6 @@ public partial class MainWindow
                 handled = true;
             }
         }
-        return System.IntPtr.Zero;
+        return IntPtr.Zero;
     }
 }
