@@ -195,7 +195,7 @@ public sealed class SongWaveformView : FrameworkElement
         for (int i = 0; i < columns; i++)
         {
             double lf = left + (double)i / columns * span, rf = left + (double)(i + 1) / columns * span;
-            half[i] = Math.Max(1, Math.Min(1, (double)ColumnPeak(lf, rf)) * amp) / 2;
+            half[i] = Math.Max(1, Math.Min(1, ColumnPeak(lf, rf)) * amp) / 2;
         }
         double step = width / columns;
         var top = new List<Point>(columns + 2);

@@ -89,11 +89,11 @@ public sealed class PlaybackEngine : ISampleProvider, IDisposable {
                     Ended = true;
                     break;
                 }
-                var frame = (int)Math.Min(frames - written, bound - _position);
+                var block = (int)Math.Min(frames - written, bound - _position);
                 foreach (var track in _tracks)
-                    MixInto(track, buffer, offset + written * 2, frame);
-                _position += frame;
-                written += frame;
+                    MixInto(track, buffer, offset + written * 2, block);
+                _position += block;
+                written += block;
             }
             foreach (var t in _tracks) t.AppliedGain = t.Gain;
             return written * 2;
@@ -123,10 +123,10 @@ public sealed class PlaybackEngine : ISampleProvider, IDisposable {
         Buffer.BlockCopy(_bytes, 0, _scratch, 0, samples * sizeof(float));
         var from = track.AppliedGain;
         var to = track.Gain;
-        var n2 = samples / 2;
-        for (var i = 0; i < n2; i++) {
+        var readFrames = samples / 2;
+        for (var i = 0; i < readFrames; i++) {
             // One ramp shared by both channels.
-            var g = n2 > 1 ? from + (to - from) * i / (n2 - 1) : to;
+            var g = readFrames > 1 ? from + (to - from) * i / (readFrames - 1) : to;
             buffer[at + i * 2] += _scratch[i * 2] * g;
             buffer[at + i * 2 + 1] += _scratch[i * 2 + 1] * g;
         }

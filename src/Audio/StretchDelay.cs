@@ -29,13 +29,13 @@ public static class StretchDelay {
             while (index < knots.Length - 2 && Scale(knots[index + 1]) < clamped) index++;
             at = Math.Clamp((clamped - Scale(knots[index])) / (Scale(knots[index + 1]) - Scale(knots[index])), 0, 1);
         }
-        Bracket(tempo, Tempos, true, out var t, out var fromT);
+        Bracket(tempo, Tempos, true, out var t, out var atTempo);
         Bracket(semitones, Pitches, false, out var p, out var atPitch);
 
         // Interpolate across tempo on both bracketing pitch rows, then
         // across pitch between them.
-        var low = Ms[p, t] + (Ms[p, t + 1] - Ms[p, t]) * fromT;
-        var high = Ms[p + 1, t] + (Ms[p + 1, t + 1] - Ms[p + 1, t]) * fromT;
+        var low = Ms[p, t] + (Ms[p, t + 1] - Ms[p, t]) * atTempo;
+        var high = Ms[p + 1, t] + (Ms[p + 1, t + 1] - Ms[p + 1, t]) * atTempo;
         return (low + (high - low) * atPitch) / 1000;
     }
 }
