@@ -40,9 +40,9 @@ public sealed class SongKeyAnalyzer
         .Select(i => { var a = -2 * Math.PI * i / Size; return (Math.Cos(a), Math.Sin(a)); })
         .ToArray();
 
-    private static readonly int[] Reverse = BuildReverse();
+    private static readonly int[] BitReverse = BuildBitReverse();
 
-    private static int[] BuildReverse()
+    private static int[] BuildBitReverse()
     {
         var r = new int[Size];
         for (var i = 1; i < Size; i++) r[i] = (r[i >> 1] >> 1) | ((i & 1) * (Size >> 1));
@@ -54,7 +54,7 @@ public sealed class SongKeyAnalyzer
         if (samples.Length != Size || sampleRate <= 0) return;
         var re = new double[Size];
         var im = new double[Size];
-        for (var i = 0; i < Size; i++) re[Reverse[i]] = samples[i] * Hann[i];
+        for (var i = 0; i < Size; i++) re[BitReverse[i]] = samples[i] * Hann[i];
         for (var len = 2; len <= Size; len *= 2)
         {
             var half = len / 2;
@@ -210,7 +210,7 @@ public sealed class SongKeyAnalyzer
                 chroma[((int)pc + 12) % 12] += _pitchEnergy[b] * (1 - .65 * Math.Abs(relative - pc));
             }
             var active = chroma.Sum();
-            if (Enumerable.Count(chroma, v => v > active * .045) < 3) return none;
+            if (chroma.Count(v => v > active * .045) < 3) return none;
             var residual = chroma.Select(v => v - active / 12).ToArray();
             var rn = Math.Sqrt(residual.Sum(v => v * v));
             if (rn <= active * .045) return none;
@@ -227,34 +227,34 @@ public sealed class SongKeyAnalyzer
                 var sn = rn * Math.Sqrt(scaleResidual.Sum(v => v * v));
                 for (var tonic = 0; tonic < 12; tonic++)
                 {
-                    var raw = 0.0;
-                    var terms = 0.0;
+                    var profileSum = 0.0;
+                    var scaleSum = 0.0;
                     for (var i = 0; i < 12; i++)
                     {
                         var value = residual[(tonic + i) % 12];
-                        raw += profileResidual[i] * value;
-                        terms += scaleResidual[i] * value;
+                        profileSum += profileResidual[i] * value;
+                        scaleSum += scaleResidual[i] * value;
                     }
                     // Minor versus major third and sixth nudge the mode.
-                    var letterDelta = chroma[(tonic + 3) % 12] - chroma[(tonic + 4) % 12];
-                    var hierarchicalDelta = chroma[(tonic + 8) % 12] - chroma[(tonic + 9) % 12];
-                    var letterCue = Math.Max(-0.1, Math.Min(0.1,
-                        0.8 * (letterDelta + 0.5 * hierarchicalDelta) / active));
+                    var thirdDelta = chroma[(tonic + 3) % 12] - chroma[(tonic + 4) % 12];
+                    var sixthDelta = chroma[(tonic + 8) % 12] - chroma[(tonic + 9) % 12];
+                    var modeCue = Math.Max(-0.1, Math.Min(0.1,
+                        0.8 * (thirdDelta + 0.5 * sixthDelta) / active));
                     // The profile correlation counts one third, the scale template two thirds.
-                    var harmony = raw / pn + (minor ? letterCue : -letterCue);
-                    var score = (harmony + 2 * terms / sn) / 3;
+                    var harmony = profileSum / pn + (minor ? modeCue : -modeCue);
+                    var score = (harmony + 2 * scaleSum / sn) / 3;
                     tonicCandidates.Add((new(tonic, minor), score, harmony));
                 }
             }
             tonicCandidates = tonicCandidates.OrderByDescending(s => s.Score).ToList();
-            var scored = tonicCandidates[0];
-            if (scored.Score < .45) return none;
-            var harmonySupport = tonicCandidates.MaxBy(s => s.Harmony).Key;
-            var tentative = _tonalWindows < 6 || scored.Score < .68
-                || scored.Score - tonicCandidates[1].Score < .08
-                || harmonySupport != scored.Key
+            var best = tonicCandidates[0];
+            if (best.Score < .45) return none;
+            var harmonyKey = tonicCandidates.MaxBy(s => s.Harmony).Key;
+            var tentative = _tonalWindows < 6 || best.Score < .68
+                || best.Score - tonicCandidates[1].Score < .08
+                || harmonyKey != best.Key
                 || rn < active * .09 || Math.Abs(reference) > .4;
-            return new SongKeyEstimate { Key = scored.Key, Tentative = tentative,
+            return new SongKeyEstimate { Key = best.Key, Tentative = tentative,
                 Tuning = tuning };
         }
     }
@@ -297,8 +297,8 @@ public sealed class SongKeyAnalyzer
                         {
                             // Boxcar average before decimation as a simple anti-alias filter.
                             var sum = 0.0;
-                            for (var i2 = 0; i2 < decimation; i2++)
-                                sum += interleaved[(i * decimation + i2) * 2
+                            for (var j = 0; j < decimation; j++)
+                                sum += interleaved[(i * decimation + j) * 2
                                     + channel];
                             mono[i] = sum / decimation;
                         }
