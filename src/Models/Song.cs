@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using StemCellResearch.Audio;
 
 namespace StemCellResearch.Models;

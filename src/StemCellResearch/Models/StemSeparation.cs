@@ -33,7 +33,7 @@ namespace StemCellResearch.Models
         private string _exportMessage = "";
         public HashSet<string> ExportingStems { get; } = new();
         private string _localStage;
-        private System.Threading.CancellationTokenSource _jobToken;
+        private CancellationTokenSource _jobToken;
         private int _generation;
         private bool _restored;
 
@@ -147,12 +147,9 @@ namespace StemCellResearch.Models
             Mixer.SetKey(info?.KeyEstimate);
             double original = info?.OriginalBpm ?? 120, target = info?.TargetBpm ?? original;
             Mixer.SetTempo(original, target, info?.Semitones ?? 0, info?.FineCents ?? 0);
-            PassageDescription = info?.Selection is { } p ? tempoTime(p.Start) + " – " + tempoTime(p.End) : "";
+            PassageDescription = info?.Selection is { } p ? TimeFormat.Precise(p.Start) + " – " + TimeFormat.Precise(p.End) : "";
             Raise(nameof(MixSongName));
         }
-
-        private static string tempoTime(double s)
-            => TimeFormat.Precise(s);
 
         // A new analysis or stem set invalidates work that is still running.
         private void ResetSet()
@@ -170,7 +167,7 @@ namespace StemCellResearch.Models
             Changed();
         }
 
-        private async System.Threading.Tasks.Task RegisterStemAsync(string path, string name)
+        private async Task RegisterStemAsync(string path, string name)
         {
             int generation = _generation;
             StemFiles[name] = path;
@@ -182,7 +179,7 @@ namespace StemCellResearch.Models
                 _decoded[name] = decoded;
                 Mixer.Load(decoded, name);
                 CompletedStems = _decoded.Count;
-                var overview = await System.Threading.Tasks.Task.Run(() =>
+                var overview = await Task.Run(() =>
                     new StemOverview(Analysis.Peaks(decoded, 65536), AudioDecoder.DurationSeconds(decoded)));
                 if (generation != _generation) return;
                 Overviews[name] = overview;
@@ -199,32 +196,32 @@ namespace StemCellResearch.Models
         }
 
         // A very fast drum tempo is taken as double time and halved.
-        private async System.Threading.Tasks.Task AnalyzeSetAsync(int generation)
+        private async Task AnalyzeSetAsync(int generation)
         {
             // A known key with a known tuning correction is kept as it is.
             var key = Mixer.KeyEstimate;
             if (key?.Key == null || key.Tuning?.CorrectionCents is null)
             {
-            var pitched = new[] { "other", "bass", "vocals", "guitar", "piano" }
-                .Where(_decoded.ContainsKey).Select(n => _decoded[n]).ToList();
-            SongKeyEstimate estimate = await System.Threading.Tasks.Task.Run(() => SongKeyAnalyzer.Estimate(pitched));
-            if (generation != _generation) return;
-            if (key?.Key != null)
-                estimate = new SongKeyEstimate
-                {
-                    Key = key.Key,
-                    Tentative = key.Tentative,
-                    Tuning = estimate.Tuning ?? new ReferenceTuning()
-                };
-            if (key?.Tuning?.CorrectionCents is not null) estimate.Tuning = key.Tuning;
-            Mixer.SetKey(estimate);
+                var pitched = new[] { "other", "bass", "vocals", "guitar", "piano" }
+                    .Where(_decoded.ContainsKey).Select(n => _decoded[n]).ToList();
+                SongKeyEstimate estimate = await Task.Run(() => SongKeyAnalyzer.Estimate(pitched));
+                if (generation != _generation) return;
+                if (key?.Key != null)
+                    estimate = new SongKeyEstimate
+                    {
+                        Key = key.Key,
+                        Tentative = key.Tentative,
+                        Tuning = estimate.Tuning ?? new ReferenceTuning()
+                    };
+                if (key?.Tuning?.CorrectionCents is not null) estimate.Tuning = key.Tuning;
+                Mixer.SetKey(estimate);
             }
             // A saved practice set already carries that pair, even at 1:1.
             if (_currentPractice == null && _decoded.TryGetValue("drums", out var drums) && Mixer.SourceBpm == 120)
             {
                 try
                 {
-                    double beat = await System.Threading.Tasks.Task.Run(() => Analysis.EstimateBpm(drums));
+                    double beat = await Task.Run(() => Analysis.EstimateBpm(drums));
                     if (generation != _generation || !double.IsFinite(beat) || beat <= 0) return;
                     double half = beat >= 160 ? beat / 2.0 : beat;
                     double ratio = Mixer.TargetBpm / Mixer.SourceBpm;
@@ -280,7 +277,7 @@ namespace StemCellResearch.Models
         }
 
         // Load a saved song without calling the separation runtime.
-        public async System.Threading.Tasks.Task<bool> OpenSetAsync(string folder)
+        public async Task<bool> OpenSetAsync(string folder)
         {
             if (Separating) return false;
             foreach (var ext in new[] { "mp3", "wav" })
@@ -291,7 +288,7 @@ namespace StemCellResearch.Models
                 UsePractice(StemPractice.Read(folder));
                 PublishLocal(folder, ext, set);
                 for (int i = 0; i < 600 && _decoded.Count + _stemErrors.Count < set.Length; i++)
-                    await System.Threading.Tasks.Task.Delay(100);
+                    await Task.Delay(100);
                 return _stemErrors.Count == 0;
             }
             Message = "That stem set is missing some of its tracks.";
@@ -314,14 +311,14 @@ namespace StemCellResearch.Models
                 {
                     clip = Path.Combine(Path.GetTempPath(),
                         "StemCellResearch-" + Guid.NewGuid().ToString("N") + ".wav");
-                    await System.Threading.Tasks.Task.Run(() =>
+                    await Task.Run(() =>
                         WriteClip(range, decodedSource, clip));
                 }
-                bool ok = await SeparateLocallyAsync(clip ?? decodedSource, practice);
+                bool ok = await RunSeparationAsync(clip ?? decodedSource, practice);
                 if (!ok) return;
                 foreach (var n in Names)
                 {
-                    if (Mixer.TrackErrors.TryGetValue(n, out var tErr)) { Message = tErr; return; }
+                    if (Mixer.TrackErrors.TryGetValue(n, out var error)) { Message = error; return; }
                     if (!StemFiles.ContainsKey(n)) { Message = "Could not load the " + n + " track."; return; }
                 }
                 onReady();
@@ -362,7 +359,7 @@ namespace StemCellResearch.Models
             }
         }
 
-        private async System.Threading.Tasks.Task<bool> SeparateLocallyAsync(
+        private async Task<bool> RunSeparationAsync(
             string input, StemPractice practice)
         {
             var layout = Layout;
@@ -405,14 +402,14 @@ namespace StemCellResearch.Models
                     catch { }
             };
             _progressTimer.Start();
-            _jobToken = new System.Threading.CancellationTokenSource();
+            _jobToken = new CancellationTokenSource();
             try
             {
                 await StemEngine.RunAsync(input, folder, format, layout.Id, _jobToken.Token);
                 foreach (var n in layout.Names)
                 {
-                    var fi = new FileInfo(Path.Combine(folder, StemMixer.Capitalize(n) + "." + format));
-                    if (!fi.Exists || fi.Length <= 44)
+                    var file = new FileInfo(Path.Combine(folder, StemMixer.Capitalize(n) + "." + format));
+                    if (!file.Exists || file.Length <= 44)
                         throw new InvalidOperationException("Could not open the " + n + " stem.");
                 }
                 foreach (var log in new[] { ".engine.log", ".status", ".status.tmp" })
@@ -425,7 +422,7 @@ namespace StemCellResearch.Models
                 Settings.Current.Save();
                 PublishLocal(finalFolder, format, layout.Names);
                 for (int wait = 0; wait < 600 && _decoded.Count + _stemErrors.Count < layout.Names.Length; wait++)
-                    await System.Threading.Tasks.Task.Delay(100);
+                    await Task.Delay(100);
                 return true;
             }
             catch (OperationCanceledException)
@@ -463,9 +460,9 @@ namespace StemCellResearch.Models
                 if (string.Equals(Path.GetFullPath(destination),
                     Path.GetFullPath(original), StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException("Choose a different file than the saved stem.");
-                await System.Threading.Tasks.Task.Run(() =>
+                await Task.Run(() =>
                 {
-                    if (practice) StemCellResearch.Audio.Transport.Render(decoded, stage, ratio, pitch, level);
+                    if (practice) Transport.Render(decoded, stage, ratio, pitch, level);
                     else File.Copy(original, stage, true);
                     // Atomic replacement and a failed encode cannot destroy the old file.
                     File.Move(stage, destination, true);

@@ -31,7 +31,7 @@ public sealed partial class StemMixer : PracticeTarget, IDisposable
     private double _duration;
     private double _cue;
 
-    private readonly StemCellResearch.Audio.Transport _transport = new();
+    private readonly Transport _transport = new();
 
     /// <summary>Track name to gain 0–1. Absent means full level.</summary>
     private readonly Dictionary<string, float> _volumes = [];
@@ -152,7 +152,7 @@ public sealed partial class StemMixer : PracticeTarget, IDisposable
     public MixState Capture()
     {
         var state = new MixState();
-        var p = new PracticeState
+        state.Practice = new PracticeState
         {
             SourceBpm = SourceBpm, TargetBpm = TargetBpm, Semitones = Semitones, FineCents = FineCents,
             LoopEnabled = LoopEnabled,
@@ -160,7 +160,6 @@ public sealed partial class StemMixer : PracticeTarget, IDisposable
             LoopEnd = LoopRange?.End,
             Position = Position,
         };
-        state.Practice = p;
         state.Volumes = new Dictionary<string, float>(_volumes);
         state.Muted = Muted.ToList();
         state.Soloed = Soloed.ToList();
