@@ -303,7 +303,7 @@ public partial class MainWindow
 
     private UIElement RecentRow(RecentSession entry)
     {
-        var caption = new TextBlock
+        var icon = new TextBlock
         {
             Style = (Style)FindResource("Icon"), FontSize = 16,
             Margin = new Thickness(0, 0, 12, 0),
@@ -320,10 +320,10 @@ public partial class MainWindow
         var remove = new Button { Style = (Style)FindResource("BorderlessButton"), Content = "\uE711", FontFamily = (FontFamily)FindResource("IconFont"), FontSize = 10, Foreground = (Brush)FindResource("TextTertiary"), Margin = new Thickness(8, 0, 0, 0), ToolTip = "Remove from this list (the files are kept)", VerticalAlignment = VerticalAlignment.Center };
         remove.Click += (_, e) => { e.Handled = true; RecentSessions.Remove(entry); };
         var row = new DockPanel();
-        DockPanel.SetDock(caption, Dock.Left);
+        DockPanel.SetDock(icon, Dock.Left);
         DockPanel.SetDock(remove, Dock.Right);
         DockPanel.SetDock(when, Dock.Right);
-        row.Children.Add(caption);
+        row.Children.Add(icon);
         row.Children.Add(remove);
         row.Children.Add(when);
         row.Children.Add(text);
@@ -521,7 +521,7 @@ public partial class MainWindow
 
     private async void Export_Click(object sender, RoutedEventArgs e) => await ExportSong();
 
-    private async System.Threading.Tasks.Task ExportSong()
+    private async Task ExportSong()
     {
         if (!_song.CanPlay || _song.SourcePath is null) return;
         var dialog = new SaveFileDialog

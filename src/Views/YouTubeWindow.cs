@@ -72,7 +72,7 @@ public sealed class YouTubeWindow : Window
 		Loaded += (_, _) => _link.Focus();
 	}
 
-	private async System.Threading.Tasks.Task Download()
+	private async Task Download()
 	{
 		var url = _link.Text.Trim();
 		if (url.Length == 0 || _downloader.Busy) { _link.Focus(); return; }
