@@ -1332,6 +1332,8 @@ public partial class MainWindow
                 ShowYouTube();
                 break;
             case Key.E when !shift:
+                // Handled before the export awaits, while the key is still routing.
+                e.Handled = true;
                 if (!_mixSelected) await ExportSong();
                 break;
             case Key.L when !shift:
