@@ -318,7 +318,7 @@ namespace StemCellResearch.Models
                 if (!ok) return;
                 foreach (var n in Names)
                 {
-                    if (Mixer.TrackErrors.TryGetValue(n, out var error)) { Message = error; return; }
+                    if (Mixer.TrackErrors.TryGetValue(n, out var error) || _stemErrors.TryGetValue(n, out error)) { Message = error; return; }
                     if (!StemFiles.ContainsKey(n)) { Message = "Could not load the " + n + " track."; return; }
                 }
                 onReady();

@@ -29,6 +29,9 @@ public sealed class MvSepStandIn : LoopbackServer
     /// <summary>How many songs were uploaded.</summary>
     public int Uploads => _jobs.Count;
 
+    /// <summary>A stem file, such as "Drums.wav", served as bytes that are not audio.</summary>
+    public string? Garbled { get; set; }
+
     /// <summary>The gain of a stem type's file: its place in Types over their count.</summary>
     public static double Level(string type) => (Array.IndexOf(Types, type) + 1.0) / Types.Length;
 
@@ -79,7 +82,7 @@ public sealed class MvSepStandIn : LoopbackServer
         }
         else if (path.StartsWith("/files/") && path.Split('/') is [_, _, var hash, var file]
             && _jobs.ContainsKey(hash) && Path.Combine(_folder, $"{hash}-{file}") is var stem && File.Exists(stem))
-            await response.OutputStream.WriteAsync(File.ReadAllBytes(stem));
+            await response.OutputStream.WriteAsync(file == Garbled ? new byte[4096] : File.ReadAllBytes(stem));
         else response.StatusCode = 404;
     }
 

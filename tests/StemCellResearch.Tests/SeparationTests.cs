@@ -86,6 +86,10 @@ public class SeparationTests : IDisposable
         Assert.False(await Separate(stems, decoded, [5, 60]));
         Assert.Equal("Cannot prepare the selected passage. Select a passage up to 15 minutes long.", stems.Message);
         Assert.Equal(uploads, _mvsep.Uploads);
+
+        _mvsep.Garbled = "Drums.wav";
+        Assert.False(await Separate(stems, decoded));
+        Assert.StartsWith("Cannot open Drums: ", stems.Message);
     });
 
     [Fact]
