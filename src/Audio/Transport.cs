@@ -48,8 +48,9 @@ public sealed class Transport : IDisposable {
         if (IsPlaying) return true;
         LastError = null;
         Stretch.Reset();
+        WasapiOut? output = null;
         try {
-            var output = new WasapiOut(AudioClientShareMode.Shared, true, LatencyMs);
+            output = new WasapiOut(AudioClientShareMode.Shared, true, LatencyMs);
             output.Init(new SampleToWaveProvider(Meter));
             output.PlaybackStopped += OnStopped;
             _stopping = false;
@@ -65,6 +66,7 @@ public sealed class Transport : IDisposable {
             return true;
         }
         catch (Exception ex) {
+            output?.Dispose();
             LastError = "Could not start audio playback: " + ex.Message;
             return false;
         }
@@ -101,9 +103,11 @@ public sealed class Transport : IDisposable {
 
     private void Stop(object? sender, StoppedEventArgs e) {
         if (!ReferenceEquals(sender, _output)) return;
+        var heard = PlayheadSeconds() * 44100d;
         Halt();
         if (e.Exception is not null) LastError = "Audio playback stopped: " + e.Exception.Message;
-        Engine.Position = Engine.Length;
+        // A device error keeps the place that was heard; running out of audio leaves it at the end.
+        Engine.Position = e.Exception is null ? Engine.Length : (long)Math.Round(heard);
         Ended?.Invoke();
     }
 

@@ -54,7 +54,7 @@ public sealed class SongModel : PracticeTarget, IDisposable
 
     public SongModel()
     {
-        _transport.Ended += () => { Playing = false; Playhead = Duration; ClearMeters(); };
+        _transport.Ended += () => { Playing = false; Playhead = _transport.AudibleSeconds; Status = _transport.LastError ?? Status; ClearMeters(); };
     }
 
     public string FileName { get => _fileName; private set => Set(ref _fileName, value); }

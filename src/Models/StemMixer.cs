@@ -41,7 +41,7 @@ public sealed partial class StemMixer : PracticeTarget, IDisposable
 
     public StemMixer()
     {
-        _transport.Ended += () => { IsPlaying = false; Cue = Duration; };
+        _transport.Ended += () => { IsPlaying = false; Cue = _transport.PlayheadSeconds(); PlaybackError = _transport.LastError; };
     }
 
     public bool IsPlaying { get => _isPlaying; private set => Set(ref _isPlaying, value); }

@@ -1,7 +1,8 @@
 // Stands in for NAudio.Wasapi's WasapiOut in the tests, where no audio device
-// exists. Only the members Transport uses. Like a device, it pulls the audio
-// from its provider in real time on its own thread, reports how much it has
-// played, and raises PlaybackStopped when the source runs dry.
+// exists. Only the members Transport uses, and Fail for the tests. Like a
+// device, it pulls the audio from its provider in real time on its own thread,
+// reports how much it has played, and raises PlaybackStopped when the source
+// runs dry, or with the error when a test fails it, as an unplugged device does.
 using System.Diagnostics;
 
 namespace NAudio.CoreAudioApi
@@ -67,6 +68,13 @@ namespace NAudio.Wave
         {
             _running = false;
             if (_thread is { } thread && thread != Thread.CurrentThread) thread.Join();
+        }
+
+        /// <summary>Stops as a device that is unplugged does: it reports why.</summary>
+        public void Fail(Exception error)
+        {
+            Stop();
+            PlaybackStopped?.Invoke(this, new StoppedEventArgs(error));
         }
 
         public void Dispose() => Stop();

@@ -81,6 +81,10 @@ public class AudioCoreTests
         engine.Position = 44000;
         Assert.Equal(200, engine.Read(buffer, 0, 2000));
         Assert.True(engine.Ended);
+
+        // A track swapped in under a mounted name lets go of the file it replaces.
+        engine.Add(new MixTrack("half", ramp));
+        Assert.DoesNotContain(half, new DirectoryInfo("/proc/self/fd").GetFiles().Select(fd => fd.LinkTarget));
     }
 
     [Fact]

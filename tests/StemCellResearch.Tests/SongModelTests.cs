@@ -64,6 +64,14 @@ public class SongModelTests
         Assert.Equal(stoppedAt, song.Playhead);
         Assert.Equal(0, song.MeterLeft);
 
+        // A device that fails mid-song stops where it was heard, and says why.
+        song.Play();
+        await Task.Delay(400);
+        TestAudio.Unplug(song);
+        await UiThread.Until(() => !song.Playing, 5);
+        Assert.InRange(song.Playhead, stoppedAt + .1, stoppedAt + 1.5);
+        Assert.Equal("Audio playback stopped: The device was removed.", song.Status);
+
         song.Seek(.97);
         song.Play();
         await UiThread.Until(() => !song.Playing, 5);

@@ -61,6 +61,12 @@ public class StemMixerTests
         Assert.InRange(mixer.Cue, 1.5, 2);
         mixer.Stop();
         Assert.Equal(0, mixer.Cue);
+        mixer.Play();
+        await Task.Delay(400);
+        TestAudio.Unplug(mixer);
+        await UiThread.Until(() => !mixer.IsPlaying, 5);
+        Assert.InRange(mixer.Cue, .1, 1.5);
+        Assert.Equal("Audio playback stopped: The device was removed.", mixer.PlaybackError);
 
         mixer.SetTempo(100, 80, 3, 10);
         mixer.SetLoop(1, 1.5);

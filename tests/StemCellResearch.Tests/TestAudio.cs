@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using NAudio.Wave;
 using StemCellResearch.Audio;
@@ -28,6 +29,14 @@ static class TestAudio
             for (var c = 0; c < format.Channels; c++)
                 writer.WriteSample((float)signal(i / (double)format.SampleRate));
         return path;
+    }
+
+    /// <summary>Fails the device a song or a mixer is playing on.</summary>
+    public static void Unplug(object model)
+    {
+        const BindingFlags field = BindingFlags.NonPublic | BindingFlags.Instance;
+        var transport = model.GetType().GetField("_transport", field)!.GetValue(model);
+        ((WasapiOut)typeof(Transport).GetField("_output", field)!.GetValue(transport)!).Fail(new IOException("The device was removed."));
     }
 
     public static double Sine(double t, double hz, double level = .5) => level * Math.Sin(2 * Math.PI * hz * t);
