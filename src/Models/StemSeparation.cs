@@ -425,7 +425,8 @@ namespace StemCellResearch.Models
                     await Task.Delay(100);
                 return true;
             }
-            catch (OperationCanceledException)
+            // An HTTP timeout is cancelled too, but it is a failure, not the user's stop.
+            catch (OperationCanceledException) when (_jobToken.IsCancellationRequested)
             {
                 Message = "Separation cancelled."; return false;
             }
