@@ -43,8 +43,7 @@ public sealed class PlaybackEngine : ISampleProvider, IDisposable {
     // Adding a stem that is already mounted swaps it in rather than doubling it.
     public void Add(MixTrack track) {
         lock (_sync) {
-            foreach (var replaced in _tracks.Where(t => t.Name == track.Name)) replaced.Dispose();
-            _tracks.RemoveAll(t => t.Name == track.Name);
+            Remove(track.Name);
             _tracks.Add(track);
         }
     }

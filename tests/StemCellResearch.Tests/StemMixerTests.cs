@@ -1,4 +1,3 @@
-using System.Reflection;
 using StemCellResearch.Audio;
 using StemCellResearch.Models;
 using Xunit;
@@ -10,7 +9,7 @@ public class StemMixerTests
     // What the mixer's own engine reads, after a block for the gains to settle.
     private static float MixLevel(StemMixer mixer)
     {
-        var transport = (Transport)typeof(StemMixer).GetField("_transport", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(mixer)!;
+        var transport = TestAudio.TransportOf(mixer);
         var buffer = new float[512];
         transport.Engine.Position = 0;
         transport.Engine.Read(buffer, 0, buffer.Length);

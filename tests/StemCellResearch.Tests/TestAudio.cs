@@ -31,13 +31,14 @@ static class TestAudio
         return path;
     }
 
+    private const BindingFlags Field = BindingFlags.NonPublic | BindingFlags.Instance;
+
+    /// <summary>The transport a song or a mixer plays through.</summary>
+    public static Transport TransportOf(object model) => (Transport)model.GetType().GetField("_transport", Field)!.GetValue(model)!;
+
     /// <summary>Fails the device a song or a mixer is playing on.</summary>
-    public static void Unplug(object model)
-    {
-        const BindingFlags field = BindingFlags.NonPublic | BindingFlags.Instance;
-        var transport = model.GetType().GetField("_transport", field)!.GetValue(model);
-        ((WasapiOut)typeof(Transport).GetField("_output", field)!.GetValue(transport)!).Fail(new IOException("The device was removed."));
-    }
+    public static void Unplug(object model) =>
+        ((WasapiOut)typeof(Transport).GetField("_output", Field)!.GetValue(TransportOf(model))!).Fail(new IOException("The device was removed."));
 
     public static double Sine(double t, double hz, double level = .5) => level * Math.Sin(2 * Math.PI * hz * t);
 
